@@ -99,12 +99,13 @@ namespace Brimerel.MethodEditor.DataProcessing.Engine
 
 		internal void Start()
 		{
-			if (HasStarted)
+			// A job canceled before it started is marked started and finished already; it is
+			// skipped here rather than run.
+			if (HasStarted && !Canceled)
 			{
 				throw new InvalidOperationException("The data processor has been started already.");
 			}
 			
-			// A job canceled while queued is already marked started, so this guard never sees it.
 			if (!Canceled)  //Is set initially, but might have changed in the meantime.
 			{
 				ErrorResult = null;
