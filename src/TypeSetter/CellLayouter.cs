@@ -214,7 +214,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
         // Example: 300 spare and factors 1 and 2 give shares of 100 and 200; if the first needs
         // 120, it gets 120 and the second gets 200 minus 20, that is 180.
         double candidateWidth = column.WidthFactor / factorSum * spare;
-        candidateWidth -= widthAvailable;
+        candidateWidth += widthAvailable;
         if (candidateWidth < column.MinimumFixedWidth)
         {
           widthAvailable = candidateWidth - column.MinimumFixedWidth;
