@@ -1183,11 +1183,13 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
             // stay empty, so the overflow is passed on.
             if (!finishFrameWithMe) // should never be the case with three elements and a non-empty table in nonlast element
               throw pof;
-            // The page ends after the last child that fitted; the rest of the chain becomes the
-            // content of the next page's box and is cut off from this one.
+            // The page ends after the last child that fitted, or after the newline that ended its
+            // line; the rest of the chain becomes the content of the next page's box and is cut
+            // off from this one.
             bx.Place.Height = pof.Stack[0].OperatedElement.Place.Bottom + bx.OuterMargin.BottomExtent + bx.InnerMargin.BottomExtent + bx.Frame.BottomExtent;
-            ((IBoxCell)m_startingCell).InnerCell = pof.Stack[0].OperatedElement.Next;
-            pof.Stack[0].OperatedElement.Next = null;
+            ICell lastOnPage = pof.Stack[0].OperatedElement.Next is INewlineCell ? pof.Stack[0].OperatedElement.Next : pof.Stack[0].OperatedElement;
+            ((IBoxCell)m_startingCell).InnerCell = lastOnPage.Next;
+            lastOnPage.Next = null;
           }
         }
       }
