@@ -443,45 +443,45 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
                     img.Place.Width = nativeWidth;
                     img.Place.Height = nativeHeight;
                 }
-
-                // A self-closing element has no end tag. Reading on from here would consume the
-                // parent's following content.
-                if (this.m_controller.CurrentNode.IsEmptyElement)
-                {
-                    // compatibility with older XmlReader
-                    return;
-                }
-
-                // Only trivia may appear between the Image start and end tags.
-                while (this.m_controller.CurrentNode.Read())
-                {
-                    switch (this.m_controller.CurrentNode.NodeType)
-                    {
-                        case System.Xml.XmlNodeType.EndElement:
-
-                            if (this.m_controller.CurrentNode.Name == "Image")
-                            {
-                                return;
-                            }
-
-                            throw this.MakeXmlException(
-                                "Unexpected node \"" + this.m_controller.CurrentNode.Name + "\"(" + this.m_controller.CurrentNode.NodeType
-                                + ") in \"Image\".");
-
-                        case System.Xml.XmlNodeType.ProcessingInstruction:
-                        case System.Xml.XmlNodeType.Comment:
-                        case System.Xml.XmlNodeType.Whitespace:
-                            break;
-
-                        default:
-                            throw this.MakeXmlException(
-                                "Unexpected node \"" + this.m_controller.CurrentNode.Name + "\"(" + this.m_controller.CurrentNode.NodeType
-                                + ") in \"Image\".");
-                    }
-                }
-
-                throw this.MakeXmlException("Termination node for \"Image\" expected.");
             }
+
+            // A self-closing element has no end tag. Reading on from here would consume the
+            // parent's following content.
+            if (this.m_controller.CurrentNode.IsEmptyElement)
+            {
+                // compatibility with older XmlReader
+                return;
+            }
+
+            // Only trivia may appear between the Image start and end tags.
+            while (this.m_controller.CurrentNode.Read())
+            {
+                switch (this.m_controller.CurrentNode.NodeType)
+                {
+                    case System.Xml.XmlNodeType.EndElement:
+
+                        if (this.m_controller.CurrentNode.Name == "Image")
+                        {
+                            return;
+                        }
+
+                        throw this.MakeXmlException(
+                            "Unexpected node \"" + this.m_controller.CurrentNode.Name + "\"(" + this.m_controller.CurrentNode.NodeType
+                            + ") in \"Image\".");
+
+                    case System.Xml.XmlNodeType.ProcessingInstruction:
+                    case System.Xml.XmlNodeType.Comment:
+                    case System.Xml.XmlNodeType.Whitespace:
+                        break;
+
+                    default:
+                        throw this.MakeXmlException(
+                            "Unexpected node \"" + this.m_controller.CurrentNode.Name + "\"(" + this.m_controller.CurrentNode.NodeType
+                            + ") in \"Image\".");
+                }
+            }
+
+            throw this.MakeXmlException("Termination node for \"Image\" expected.");
         }
 
         /// <summary>
