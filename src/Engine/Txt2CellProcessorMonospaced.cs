@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using Brimerel.MethodEditor.DataProcessing.TypeSetter;
 
 
@@ -13,6 +14,7 @@ namespace Brimerel.MethodEditor.DataProcessing.Engine
 	/// The detailed descriptions of these class members are found in the IDataProcessor interface
 	/// definition and are not duplicated here to help keep these descriptions current.
 	/// </remarks>
+	[Guid("0987e238-243e-4176-86c0-bd60723ec8c9")]
 	internal class Txt2CellProcessorMonospaced:ITxt2CellProcessorMonospaced
 	{
 		static System.Nullable<bool> m_useConsolas = null;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using Brimerel.MethodEditor.DataProcessing.TypeSetter;
 
 
@@ -13,6 +14,7 @@ namespace Brimerel.MethodEditor.DataProcessing.Engine
 	/// The detailed descriptions of these class members are found in the IDataProcessor interface
 	/// definition and are not duplicated here to help keep these descriptions current.
 	/// </remarks>
+	[Guid("00fb3f6e-f490-4a91-9455-030f93b6abd2")]
 	internal class Txt2CellProcessorProportional:ITxt2CellProcessorProportional
 	{
 		bool m_running   = false;

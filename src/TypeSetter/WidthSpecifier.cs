@@ -5,6 +5,9 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
 		/// <summary> Fill available width </summary>
 		Fill = 0,
 
+		/// <summary> The same value as Fill: the width is the column's weight in the spare width </summary>
+		Ignored = Fill,
+
 		/// <summary> Fit the width required for a word </summary>
 		Fixed = 1,
 

@@ -1,0 +1,11 @@
+namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
+{
+    /// <summary>
+    /// Whether a font joins characters into ligatures.
+    /// </summary>
+    public enum Ligatures
+    {
+        None,
+        Automatic,
+    }
+}
