@@ -632,9 +632,6 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
         {
           return new PageOverfillException(controller.Stack, cell.Place.Height);
         }
-        // The cell counts as placed before the width check, so a split point can fall on a cell
-        // that is then split or moved down.
-        controller.Advance(cell);
         if (cell.Place.Width + offset > cellWidth + Epsilon)
         {
           // too big; now see if we can split the string in the box
@@ -644,6 +641,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
             {
               if ((ex = LayoutCell(cell, baseOffset, cellWidth, offset, yOffset, controller)) != null)
                 return ex;
+              controller.Advance(cell);
               offset += cell.Place.Width;
               runHeight = Math.Max(cell.Place.Height, runHeight);
               cell = cell.Next;
@@ -670,6 +668,9 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
           offset = 0;
           continue;
         }
+        // A cell counts as placed only once it stays on the current line, so the page is never
+        // split after a cell that moves down.
+        controller.Advance(cell);
         runHeight = Math.Max(runHeight, cell.Place.Height);
         offset += cell.Place.Width;
         if (cbox != null && !cbox.Inline)
