@@ -61,12 +61,14 @@ namespace Brimerel.MethodEditor.DataProcessing.Tests
                 ("<CellRendering Version=\"2.0\"><Newline Distance=\"2\" Factor=\"2\"/></CellRendering>", "more than one extent property"),
                 ("<CellRendering Version=\"2.0\"><Span Style=\"Bold,Regular\">x</Span></CellRendering>", "Cannot mix \"Style\" value \"Regular\" with others"),
                 ("<CellRendering Version=\"2.0\"><Table CellWidth1=\"1\"><Row><Cell/><Cell/></Row></Table></CellRendering>", "More \"Cell\"s present in \"Row\""),
+                ("<CellRendering Version=\"2.0\"><Table><Row><Cell>x</Cell></Row></Table></CellRendering>", "More \"Cell\"s present in \"Row\""),
                 ("<CellRendering Version=\"2.0\"><Table CellWidth1=\"1\" CellWidth3=\"1\"/></CellRendering>", "Missing property \"CellWidth2\""),
             };
             var controller = new MonospacedParserController(Mode.Paragraph, "Courier New", 11, null);
             foreach (var (markup, message) in cases)
             {
                 Assert.Null(controller.ParseText(markup, out Exception exception));
+                Assert.IsType<XmlException>(exception);
                 Assert.Contains(message, exception.Message);
             }
 
@@ -145,6 +147,17 @@ namespace Brimerel.MethodEditor.DataProcessing.Tests
             Assert.Equal(2, pages.Count);
             var second = Helpers.Texts(pages[1]);
             Assert.Equal(new[] { ("L6", 0.0), ("L7", 1.0) }, second.Select(text => (text.Cell.Text, text.Top)));
+        }
+
+        [Fact]
+        public void ACellMovedDownBelowThePageStartsTheNextPage()
+        {
+            var pages = Helpers.LayoutMono("Line one is here.<Newline/>Total due: <Span Style=\"Bold\">12345678901234567890</Span> EUR<Newline/>Thanks.", 30, 2);
+
+            Assert.Equal(2, pages.Count);
+            Assert.Equal(2, pages[0].Place.Height);
+            Assert.All(Helpers.Texts(pages[0]), text => Assert.True(text.Top < 2, text.Cell.Text));
+            Assert.Equal(("12345678901234567890", 0.0, 0.0), Helpers.Texts(pages[1]).Select(text => (text.Cell.Text, text.Left, text.Top)).First());
         }
 
         [Fact]

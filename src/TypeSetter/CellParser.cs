@@ -1073,6 +1073,11 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
         {
             List<Dictionary<string, string>> styleSets = new List<Dictionary<string, string>>();
 
+            if (attribs == null)
+            {
+                return styleSets;
+            }
+
             foreach (KeyValuePair<string, string> pair in attribs)
             {
                 string key = pair.Key;
