@@ -62,6 +62,8 @@ namespace Brimerel.MethodEditor.DataProcessing.Tests
 
                 Assert.Equal(new object[] { "a", "b", "c" }, processor.Runs);
                 Assert.False(processor.Overlapped);
+                // A background worker does not keep the process alive when the engine is never disposed.
+                Assert.True(processor.RanInBackground);
                 Assert.True(first.HasFinished && second.HasFinished);
                 Assert.Equal("a!", first.Output);
                 Assert.Equal("output", third.Output);

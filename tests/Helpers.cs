@@ -46,6 +46,7 @@ namespace Brimerel.MethodEditor.DataProcessing.Tests
         public bool Overlapped { get; private set; }
         public ManualResetEvent Gate { get; set; }
         public ManualResetEvent Running { get; } = new ManualResetEvent(false);
+        public bool RanInBackground { get; private set; }
 
         public void PreliminaryCheck(object input)
         {
@@ -64,6 +65,7 @@ namespace Brimerel.MethodEditor.DataProcessing.Tests
             {
                 Runs.Add(input);
             }
+            RanInBackground = Thread.CurrentThread.IsBackground;
             Running.Set();
             if (Gate != null)
             {

@@ -23,6 +23,7 @@ namespace Brimerel.MethodEditor.DataProcessing.Engine
 			// The thread is started before the processors are registered, which is possible
 			// because it waits for the first job signal.
 			m_thread = new Thread(Runner);
+			m_thread.IsBackground = true;
 			m_thread.Start();
 
 			//Mandatory built-in processors

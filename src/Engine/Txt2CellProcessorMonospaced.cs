@@ -81,6 +81,8 @@ namespace Brimerel.MethodEditor.DataProcessing.Engine
 					{
 						m_useConsolas = false;
 					}
+
+					consolasFont.Dispose();
 				}
 
 				update.Progress(2);

@@ -56,11 +56,12 @@ namespace Brimerel.MethodEditor.DataProcessing.Engine
 
 			// The font is resolved before running; System.Drawing falls back to another family for
 			// unknown names, so a mismatched family name means the font is missing.
-			var font = new System.Drawing.Font(input.FontName, (float)input.FontSize);
-
-			if (font != null && font.FontFamily.Name.Equals(input.FontName, StringComparison.InvariantCultureIgnoreCase))
+			using (var font = new System.Drawing.Font(input.FontName, (float)input.FontSize))
 			{
-				return;
+				if (font != null && font.FontFamily.Name.Equals(input.FontName, StringComparison.InvariantCultureIgnoreCase))
+				{
+					return;
+				}
 			}
 
 			throw new NotSupportedException("The font \"" + input.FontName + "\" is not installed.");
