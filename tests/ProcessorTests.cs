@@ -106,6 +106,7 @@ namespace Brimerel.MethodEditor.DataProcessing.Tests
         {
             Assert.Equal("Arial", new ProportionalParserController(Mode.Paragraph, "No Such Face", 10, Ligatures.None, Kerning.None, null).FontName);
             Assert.Equal("DejaVu Sans", new ProportionalParserController(Mode.Paragraph, "DejaVu Sans", 10, Ligatures.None, Kerning.None, null).FontName);
+            Assert.Equal("Courier New", new MonospacedParserController(Mode.Paragraph, "No Such Face", 11, null).FontName);
         }
 
         [Fact]

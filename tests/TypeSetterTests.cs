@@ -107,6 +107,15 @@ namespace Brimerel.MethodEditor.DataProcessing.Tests
             var box = new BoxCell((IFontInfo)null) { FrameWidth = 2, FramePosition = Edges.Top | Edges.Bottom };
             IFrame frame = box.Frame;
             Assert.Equal((2.0, 2.0, 0.0, 0.0, -1.0), (frame.TopExtent, frame.BottomExtent, frame.LeftExtent, frame.RightExtent, frame.All));
+            Assert.Equal(-1.0, Frame.CreateFrom(frame).All);
+        }
+
+        [Fact]
+        public void ACopiedNewlineKeepsItsLineSpacing()
+        {
+            var newline = Helpers.Cells(Helpers.ParseMono("a<Newline/>b")).Select(item => item.Cell).OfType<NewlineCell>().Single();
+
+            Assert.Equal(1.0, ((INewlineCell)newline.Clone()).DistanceFactor);
         }
 
         [Fact]
@@ -125,6 +134,11 @@ namespace Brimerel.MethodEditor.DataProcessing.Tests
                 var page = Helpers.LayoutMono("<Table CellWidth1=\"1\" PreferredWidth=\"30\" CellAlign1=\"" + align + "\"><Row><Cell>abc</Cell></Row></Table>", 30, 5).Single();
                 Assert.Equal(left, Helpers.Texts(page).Single().Left);
             }
+
+            // A block box followed by text is moved once, with its own line.
+            var block = Helpers.LayoutMono("<Table CellWidth1=\"1\" PreferredWidth=\"30\" CellAlign1=\"Center\"><Row><Cell>"
+                + "<Table CellWidth1=\"\"><Row><Cell>abc</Cell></Row></Table>xy</Cell></Row></Table>", 30, 5).Single();
+            Assert.Equal(new[] { 13.0, 14.0 }, Helpers.Texts(block).Select(text => text.Left));
         }
 
         [Fact]

@@ -682,7 +682,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
           {
             EndRun(box, runStart, cell.Next, runHeight, cellWidth - offset);
             yOffset += runHeight;
-            runStart = cell;
+            runStart = cell.Next;
             runHeight = 0;
             offset = 0;
             if (cell.Next is ITextCell)

@@ -1333,6 +1333,8 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
             if (this.m_controller.CurrentNode.IsEmptyElement)
             {
                 // compatibility with older XmlReader
+                this.m_controller.CurrentCell.Next = endSpan;
+                this.m_controller.CurrentCell = endSpan;
                 return;
             }
 

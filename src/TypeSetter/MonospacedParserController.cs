@@ -11,11 +11,10 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter {
         }
 
         /// <summary>
-        /// Returns false, so an unknown font face falls back to the proportional fallback and not
-        /// to the monospaced one.
+        /// Returns true, so an unknown font face falls back to the monospaced font.
         /// </summary>
         protected override bool PreferMonospaced {
-            get { return false; }
+            get { return true; }
         }
 
         /// <summary>

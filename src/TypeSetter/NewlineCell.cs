@@ -19,9 +19,9 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter {
         /// </summary>
         /// <param name="reference">original newline cell</param>
         public void CopyFormatFrom(INewlineCell reference) {
-            // The spacing fields are copied before the base format is copied. DistanceFactor is
-            // not copied here.
+            // The spacing fields are copied before the base format is copied.
             DistanceToNextLine = reference.DistanceToNextLine;
+            DistanceFactor = reference.DistanceFactor;
             Insertion = reference.Insertion;
             base.CopyFormatFrom(reference);
         }

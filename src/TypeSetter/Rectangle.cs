@@ -150,7 +150,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter {
 
         public bool Equals(IRectangle other) {
             // Comparison is left to the current state, so an empty rectangle equals any void
-            // rectangle.
+            // rectangle at the origin.
             return m_implementation.Equals(other);
         }
 
@@ -213,7 +213,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter {
             }
 
             public bool Equals(IRectangle other) {
-                return other != null && other .Void;
+                return other != null && other .Void && other.Left == 0 && other.Top == 0;
             }
 
             public override bool Equals(object obj) {

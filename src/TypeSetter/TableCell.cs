@@ -65,10 +65,10 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
 			}
 			else
 			{
-				// For other ITableCell implementations the rows from startingRowIndex onward are
-				// dropped, so only the rows before the index are kept.
+				// For other ITableCell implementations the rows before startingRowIndex are
+				// dropped, so the rows from the index on are kept, as above.
 				var list = table.Rows.ToList();
-				list.RemoveRange(startingRowIndex, list.Count - startingRowIndex);
+				list.RemoveRange(0, startingRowIndex);
 
 				m_rows = list;
 			}
@@ -239,9 +239,14 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
 				{
 					IBoxCell cell = row[i];
 
-					// A cast rather than "as", so a non-null cell that is not a BoxCell throws
-					// here.
-					var boxCell = (BoxCell)cell;
+					// A copied row may hold null cells; they have nothing to reduce.
+					if (cell == null)
+					{
+						continue;
+					}
+
+					// Any other IBoxCell implementation is handled by the else branch.
+					var boxCell = cell as BoxCell;
 
 					if (boxCell != null)
 					{

@@ -721,30 +721,30 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
                 // Top is always zero here, so the result is constant: h = 0 and 2 * 0 + ~0 = -1
                 // for every empty instance.
                 int h = 4 * this.Top.GetHashCode();
-                // A constant hash keeps all empty instances in one bucket, which matches Equals
-                // treating every void and invisible frame as equal.
+                // A constant hash keeps all empty instances in one bucket; a frame that Equals takes
+                // as equal (void and invisible at the origin) hashes to -1 too.
                 return 2 * h + ~h;
             }
 
             //! Tests for equality of this instance with another instance of this class.
             /*!
                 \param[in] other The instance to be compared with this instance.
-                \return True if the other instance is void and invisible, otherwise false.
+                \return True if the other instance is void at the origin and invisible, otherwise false.
              */
             public bool Equals(IFrame other)
             {
-                // Any void and invisible frame counts as equal, whatever its positions.
-                return other != null && other.Void && (other as IExtents).Invisible;
+                // A void frame placed away from the origin differs, as it does for a standard frame.
+                return other != null && this.Equals((IRectangle)other) && (other as IExtents).Invisible;
             }
 
             //! Tests for equality of this instance with another instance with the \c IRectangle interface.
             /*!
                 \param[in] other The instance to be compared with this instance.
-                \return True if the other instance is void, otherwise false.
+                \return True if the other instance is void at the origin, otherwise false.
              */
             public bool Equals(IRectangle other)
             {
-                return other != null && other.Void;
+                return other != null && other.Void && other.Left == 0 && other.Top == 0;
             }
 
             //! Tests for equality of this instance with another instance with the \c IExtents interface.
@@ -760,7 +760,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
             //! General purpose equality comparer for this instance
             /*!
             \param[in] obj Instance to be compared with this instance.
-            \return True if \c obj is an \c IFrame that is void and invisible, otherwise false.
+            \return True if \c obj is an \c IFrame that is void at the origin and invisible, otherwise false.
             */
             public override bool Equals(object obj)
             {
@@ -799,9 +799,9 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
                 this.Right = source.Right;
                 this.Top = source.Top;
                 this.Bottom = source.Bottom;
-                this.m_topExtent = source.TopExtent;
-                this.m_bottomExtent = source.BottomExtent;
-                this.m_leftExtent = source.LeftExtent;
+                this.TopExtent = source.TopExtent;
+                this.BottomExtent = source.BottomExtent;
+                this.LeftExtent = source.LeftExtent;
                 this.RightExtent = source.RightExtent;
             }
 
