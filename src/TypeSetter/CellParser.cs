@@ -586,7 +586,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
 
             TextFormat value = TextFormat.None;
             bool hasRegular = false;
-            bool hasIRU = false;
+            bool hasItalicBoldOrUnderlined = false;
 
             foreach (string p in parts)
             {
@@ -596,46 +596,46 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
                 {
                     case "REGULAR":
 
-                        if (hasRegular)
+                        if (hasItalicBoldOrUnderlined)
                         {
                             throw this.MakeXmlException("Cannot mix \"" + propertyName + "\" value \"Regular\" with others.");
                         }
 
                         value |= TextFormat.Regular;
-                        hasIRU = true;
+                        hasRegular = true;
                         break;
 
                     case "ITALIC":
 
-                        if (hasIRU)
+                        if (hasRegular)
                         {
                             throw this.MakeXmlException("Cannot mix \"" + propertyName + "\" values \"Regular\" and \"Italic\".");
                         }
 
                         value |= TextFormat.Italic;
-                        hasRegular = true;
+                        hasItalicBoldOrUnderlined = true;
                         break;
 
                     case "BOLD":
 
-                        if (hasIRU)
+                        if (hasRegular)
                         {
                             throw this.MakeXmlException("Cannot mix \"" + propertyName + "\" values \"Regular\" and \"Bold\".");
                         }
 
                         value |= TextFormat.Bold;
-                        hasRegular = true;
+                        hasItalicBoldOrUnderlined = true;
                         break;
 
                     case "UNDERLINED":
 
-                        if (hasIRU)
+                        if (hasRegular)
                         {
                             throw this.MakeXmlException("Cannot mix \"" + propertyName + "\" values \"Regular\" and \"Underlined\".");
                         }
 
                         value |= TextFormat.Underlined;
-                        hasRegular = true;
+                        hasItalicBoldOrUnderlined = true;
                         break;
 
                     default:
