@@ -324,22 +324,22 @@ namespace Brimerel.MethodEditor.DataProcessing.Engine
 
 		void DataProcessor_Finished(object sender, EventArgs e)
 		{
-			var dataProcessor = sender as DataProcessorState;
+			var job = sender as DataProcessorState;
 
-			if (dataProcessor == null)
+			if (job == null)
 			{
 				return;
 			}
 
 			// A job finishes only once, so the handler is detached straight away.
-			dataProcessor.Finished -= DataProcessor_Finished;
+			job.Finished -= DataProcessor_Finished;
 
 			lock (m_lock)
 			{
-				if (m_queue.Contains(dataProcessor))
+				if (m_queue.Contains(job))
 				{
 					//(Task has not been started yet or disposing called.)
-					if (m_queue.Peek() == dataProcessor)
+					if (m_queue.Peek() == job)
 					{
 						m_queue.Dequeue();
 					}
@@ -348,7 +348,7 @@ namespace Brimerel.MethodEditor.DataProcessing.Engine
 						// A job that is not at the head is removed by rebuilding the queue without
 						// it.
 						var updatedQueue = new List<DataProcessorState>(
-												m_queue.Where(n => n != dataProcessor));
+												m_queue.Where(n => n != job));
 						m_queue = new Queue<DataProcessorState>(updatedQueue);
 					}
 

@@ -152,7 +152,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
         /// </summary>
         protected internal virtual void Reduce()
         {
-            var txt = Next as Cell;
+            var nextCell = Next as Cell;
             var nextText = Next as ITextCell;
             // Leading spaces are stripped from a text cell only when it follows a non-text cell;
             // text-to-text runs keep them.
@@ -162,9 +162,9 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
             }
             // The tail of the line is reduced first, so emptiness below is judged on an already
             // reduced next cell.
-            if (txt != null)
+            if (nextCell != null)
             {
-                txt.Reduce();
+                nextCell.Reduce();
             }
             if (Next != null)
             {
@@ -172,7 +172,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
                 // taking its Next.
                 if (Next.IsEmpty)
                 {
-                    this.Next = txt.Next;
+                    this.Next = nextCell.Next;
                 }
             }
         }

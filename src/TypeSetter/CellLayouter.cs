@@ -233,11 +233,11 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
         // behind, since it only stores zero or a negative shortfall.
         if (widthAvailable <= 0)
           break;
-        double widthAvailabletOnThisColumn = column.AbsoluteFixedWidth - column.MinimumFixedWidth;
-        if (widthAvailabletOnThisColumn > 0)
+        double widthAvailableOnThisColumn = column.AbsoluteFixedWidth - column.MinimumFixedWidth;
+        if (widthAvailableOnThisColumn > 0)
         {
-          widthAvailabletOnThisColumn = Math.Min(widthAvailabletOnThisColumn, widthAvailable);
-          widthAvailable -= widthAvailabletOnThisColumn;
+          widthAvailableOnThisColumn = Math.Min(widthAvailableOnThisColumn, widthAvailable);
+          widthAvailable -= widthAvailableOnThisColumn;
           column.AbsoluteFixedWidth = column.MinimumFixedWidth;
         }
       }
@@ -724,7 +724,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
         minimum = 0;
         return;
       }
-      cell.Font.Measure(text, 0, out width, out double maxs);
+      cell.Font.Measure(text, 0, out width, out double widthWithoutTrailingSpaces);
       // The narrowest width of text is one em dash, or the whole text if that is smaller; text is
       // therefore expected to wrap down to single characters.
       minimum = Math.Min(text.Length > 0 ? cell.Font.Emdash : 0, width);
@@ -739,9 +739,9 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
     {
       // The number of columns comes from the first row; every row is expected to have as many
       // cells.
-      int width = tableCell.Rows[0].Count;
-      ColumnWidth[] result = new ColumnWidth[width];
-      for (int i = 0; i < width; i++)
+      int cols = tableCell.Rows[0].Count;
+      ColumnWidth[] result = new ColumnWidth[cols];
+      for (int i = 0; i < cols; i++)
       {
         BoxCell defaultColumn = null;
         TableCell tbl = tableCell as TableCell;
@@ -916,14 +916,12 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
         }
         else if (textCell != null)
         {
-          // ContentWidth returns the full width first and the narrowest width second, so here mw
-          // is the full width and w the narrowest.
-          ContentWidth(textCell, out double mw, out double w);
-          cell.LayoutSpecific1 = w;
-          cell.LayoutSpecific2 = mw;
-          lineContinuation += mw;
+          ContentWidth(textCell, out double width, out double mW);
+          cell.LayoutSpecific1 = mW;
+          cell.LayoutSpecific2 = width;
+          lineContinuation += width;
           maximum = Math.Max(lineContinuation, maximum);
-          minimum = Math.Max(w, minimum);
+          minimum = Math.Max(mW, minimum);
         }
         else if (boxCell != null)
         {

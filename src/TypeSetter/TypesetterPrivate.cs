@@ -45,11 +45,11 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
         internal static Frame CreateFrom(IFrame source)
         {
             Frame instance = new Frame();
-            Frame sourceZero = source as Frame;
+            Frame sourceFrame = source as Frame;
             // Only a Frame that holds the shared empty implementation keeps sharing it. Any other
             // source, including a non-Frame IFrame with zero values, gets its own standard
             // implementation.
-            if (sourceZero != null && sourceZero.m_implementation == m_empty)
+            if (sourceFrame != null && sourceFrame.m_implementation == m_empty)
             {
                 instance.m_implementation = m_empty;
             }
