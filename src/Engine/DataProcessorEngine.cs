@@ -52,7 +52,7 @@ namespace Brimerel.MethodEditor.DataProcessing.Engine
 		{
 			// Only the first caller runs the teardown; later calls and the finalizer find the flag
 			// already set.
-			if (Interlocked.Exchange(ref m_disposing, (int)1) == 0)
+			if (Interlocked.Exchange(ref m_disposing, 1) == 0)
 			{
 				if (disposeEvenManagedStuff)
 				{
@@ -226,7 +226,7 @@ namespace Brimerel.MethodEditor.DataProcessing.Engine
 					throw new ObjectDisposedException(GetType().Name);
 				}
 
-				var clonedQueue = new List<IDataProcessorState>();
+				List<IDataProcessorState> clonedQueue;
 
 				lock (m_lock)
 				{

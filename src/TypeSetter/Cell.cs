@@ -87,7 +87,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
                 {
                     // A value equal to the font's baseline is stored as null, so the cell keeps
                     // following the font if Font is later replaced.
-                    if ((value == Font.Baseline))
+                    if (value == Font.Baseline)
                     {
                         m_baseline = null;
                         return;
@@ -156,7 +156,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
             var nextText = Next as ITextCell;
             // Leading spaces are stripped from a text cell only when it follows a non-text cell;
             // text-to-text runs keep them.
-            if ((nextText != null) && !((this) is ITextCell))
+            if ((nextText != null) && !(this is ITextCell))
             {
                 TextCell.RemoveLeadingSpaces(nextText);
             }

@@ -1233,7 +1233,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
                 innerMargin,
                 inline,
                 overlap,
-                (prefWidth < 0.0) ? (double?)null : (double?)prefWidth);
+                (prefWidth < 0.0) ? (double?)null : prefWidth);
 
             boxCell.InnerCell = table;
             boxCell.Next = endTable;

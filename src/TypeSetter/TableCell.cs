@@ -271,13 +271,11 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
 						}
 					}
 
-					IBoxCell child = cell;
-
 					// Newline cells at the start of a cell's content are skipped until a
 					// non-newline cell or null remains.
-					while (child.InnerCell is INewlineCell)
+					while (cell.InnerCell is INewlineCell)
 					{
-						child.InnerCell = child.InnerCell.Next;
+						cell.InnerCell = cell.InnerCell.Next;
 					}
 				}
 			}

@@ -81,14 +81,14 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
 				string text = value;
 
 				// Null stores null and counts as blank.
-				if (!!(IsBlank = text == null))
+				if (IsBlank = (text == null))
 				{
 					base.Content = text;
 					return;
 				}
 
 				// An empty string is stored as null so blank cells have one representation.
-				if (!!(IsBlank = text.Length == 0))
+				if (IsBlank = (text.Length == 0))
 				{
 					base.Content = null;
 					return;

@@ -138,9 +138,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
             {
                 if (Right != value)
                 {
-                    // This is a reference comparison with the singleton, like the other setters;
-                    // equal values in another instance do not count as empty.
-                    if ((object)m_implementation == m_empty)
+                    if (m_implementation == m_empty)
                     {
                         m_implementation = new StandardImplementation(m_empty);
                     }
@@ -734,7 +732,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
             public bool Equals(IFrame other)
             {
                 // A void frame placed away from the origin differs, as it does for a standard frame.
-                return other != null && this.Equals((IRectangle)other) && (other as IExtents).Invisible;
+                return other != null && this.Equals((IRectangle)other) && other.Invisible;
             }
 
             //! Tests for equality of this instance with another instance with the \c IRectangle interface.
