@@ -1108,7 +1108,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter
                         }
                     }
 
-                    if (key[high] == 0x30)
+                    if (key[high] == '0')
                     {
                         throw this.MakeXmlException("Invalid index of property \"" + key + "\" for \"Table\".");
                     }

@@ -15,10 +15,10 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter {
         // -- Abstract implementation --
 
         /// <summary>
-        /// determines the desired (preferred) and minimum width of a cellâ€™s text content, 
+        /// determines the desired (preferred) and minimum width of a cell's text content, 
         /// WITHOUT APPLYING ANY &lt;"fill"&gt; WIDTH SPECIFICATION.
         /// </summary>
-        /// <param name="text">the cell</param>
+        /// <param name="cell">the cell</param>
         /// <param name="width">the desired width the cell is expanded to as basis for filling</param>
         /// <param name="minimum">the minimum width, the cell would be expanded to for column alignment</param>
         protected override void ContentWidth(ITextCell cell, out double width, out double minimum) {
@@ -39,7 +39,7 @@ namespace Brimerel.MethodEditor.DataProcessing.TypeSetter {
         /// <summary>
         /// determines the font height under the perspective for this layout
         /// </summary>
-        /// <param name="text">the cell content</param>
+        /// <param name="font">the font of the cell content</param>
         protected override double GetFontHeight(IFontInfo font) {
             // Every font is one line high in character output, whatever its point size.
             return 1;
