@@ -6,6 +6,10 @@ using System.Threading;
 using Brimerel.MethodEditor.DataProcessing.TypeSetter;
 using Xunit;
 
+// libgdiplus, which System.Drawing uses under Mono, is not thread-safe when it makes fonts, so
+// the tests, which lay out text on several threads, run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Brimerel.MethodEditor.DataProcessing.Tests
 {
     /// <summary>
